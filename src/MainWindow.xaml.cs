@@ -339,7 +339,7 @@ namespace BasePatcher
             // then closes the window for real.
             if (!closeCompleted)
             {
-                FormFadeOut.Begin();
+                ((Storyboard)FindResource("FormFadeOut")).Begin(this);
                 e.Cancel = true;
             }
         }

@@ -304,7 +304,7 @@ namespace BasePatcher.Components
                 downloaded = 0;
             }
 
-            Interface.ChangeCompleteProgress(1);
+            Interface.ChangeCompleteProgress(NewFiles[index].Size);
 
             if (index != NewFiles.Count - 1)
             {
