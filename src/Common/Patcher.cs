@@ -45,6 +45,11 @@ namespace BasePatcher.Components
         {
             string[] version = LoadHTML(Interface.onlineversion);
 
+            if (version == null)
+            {
+                return;
+            }
+
             if (version[0] == Interface.selfversion)
             {
                 Check();
@@ -60,6 +65,11 @@ namespace BasePatcher.Components
         ///<summary>Az exe a kész letöltés után kicseréli önmagát.</summary>
         static void Newversion_DownloadCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (IsFailed(e))
+            {
+                return;
+            }
+
             StreamWriter writer = new StreamWriter("update.bat");
             writer.WriteLine("ping -n 4 127.0.0.1 > nul");
             writer.WriteLine("del \"" + AppDomain.CurrentDomain.FriendlyName + "\"");
@@ -68,6 +78,17 @@ namespace BasePatcher.Components
             writer.Close();
             Process.Start("update.bat");
             Application.Current.Shutdown();
+        }
+
+        ///<summary>Ha a letöltés vagy az ellenőrzés hibával ért véget, kiírja a hibát és leállítja a patchert.</summary>
+        static bool IsFailed(AsyncCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                MessageBox.Show(e.Error.Message);
+                Application.Current.Shutdown();
+            }
+            return e.Error != null;
         }
 
         public static string GetFileHash(string filePath)
@@ -107,6 +128,11 @@ namespace BasePatcher.Components
             }
 
             list = LoadHTML(Interface.List);
+
+            if (list == null)
+            {
+                return;
+            }
 
             Interface.Window.CompleteMax = list.Length;
 
@@ -204,6 +230,11 @@ namespace BasePatcher.Components
 
         public static void CheckWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (IsFailed(e))
+            {
+                return;
+            }
+
             if (NewFiles.Count != 0)
             {
                 Interface.Window.actualFileStackPanel.Visibility = Visibility.Visible;
@@ -297,6 +328,11 @@ namespace BasePatcher.Components
         }
         private static void WebClient_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            if (IsFailed(e))
+            {
+                return;
+            }
+
             lock (lockObject)
             {
                 fileSize += TotalBytesToReceive;
