@@ -170,7 +170,7 @@ namespace BasePatcher.Components
                         if (data[1] == GetFileHash(data[0]))
                         {
                             workerdata = data;
-                            CheckWorker.ReportProgress(1);
+                            CheckWorker.ReportProgress(1, workerdata);
                         }
                         else
                         {
@@ -221,9 +221,9 @@ namespace BasePatcher.Components
         ///<summary>Jelentés az első fájlok ellenőrzésének százalékáról.</summary>
         public static void CheckWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            if (workerdata != null)
+            if (e.UserState is string[] data)
             {
-                Interface.ChangeCompleteProgress(Convert.ToInt64(workerdata[2]));
+                Interface.ChangeCompleteProgress(Convert.ToInt64(data[2]));
                 Interface.lastBytes = 0; // Erre igazából nem lenne szükség, mivel ilyen nem fordulhat elő.
             }
         }
@@ -298,10 +298,10 @@ namespace BasePatcher.Components
             lock (lockObject)
             {
                 double elapsedSeconds = (DateTime.Now - lastNotificationTime).TotalSeconds;
-                MBpS = (fileSize + downloaded) / elapsedSeconds / (1024.0 * 1024.0);
+                MBpS = (fileSize + downloaded - Interface.lastBytes) / elapsedSeconds / (1024.0 * 1024.0);
+                fileSize = 0L;
+                Interface.lastBytes = downloaded;
             }
-
-            fileSize = 0L;
 
             lastNotificationTime = DateTime.Now;
 
@@ -335,9 +335,10 @@ namespace BasePatcher.Components
 
             lock (lockObject)
             {
-                fileSize += TotalBytesToReceive;
+                fileSize += TotalBytesToReceive - Interface.lastBytes;
                 TotalBytesToReceive = 0L;
                 downloaded = 0;
+                Interface.lastBytes = 0;
             }
 
             Interface.ChangeCompleteProgress(NewFiles[index].Size);
