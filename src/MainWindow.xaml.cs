@@ -166,8 +166,13 @@ namespace BasePatcher
                             await Task.Delay(400);
                         }
 
-                        _SelectedImage = value;
-                        OnPropertyChanged();
+                        // A newer selection made during the delay unmarks this image, which is
+                        // then skipped.
+                        if (!hasValue || value.IsSelected)
+                        {
+                            _SelectedImage = value;
+                            OnPropertyChanged();
+                        }
 
                         if (hasValue)
                         {
