@@ -32,11 +32,18 @@ namespace BasePatcher.Tests
         static List<Newfile> Queued() => (List<Newfile>)Field("NewFiles");
 
         // The state that Network.Check() sets before it runs the worker.
-        static void CheckList(params string[] list)
+        // Returns the lines that the worker reports as up to date.
+        static List<string[]> CheckList(params string[] list)
         {
             typeof(Network).GetField("list", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, list);
-            ((System.ComponentModel.BackgroundWorker)Field("CheckWorker")).WorkerReportsProgress = true;
+            var worker = (System.ComponentModel.BackgroundWorker)Field("CheckWorker");
+            worker.WorkerReportsProgress = true;
+            var reported = new List<string[]>();
+            System.ComponentModel.ProgressChangedEventHandler collect = (s, e) => reported.Add((string[])e.UserState);
+            worker.ProgressChanged += collect;
             Network.CheckWorker_DoWork(null, null);
+            worker.ProgressChanged -= collect;
+            return reported;
         }
 
         [Fact]
@@ -49,7 +56,7 @@ namespace BasePatcher.Tests
             string good = Network.GetFileHash("good.txt");
             Assert.Matches("^[0-9a-f]{8}$", good);
 
-            CheckList(
+            var reported = CheckList(
                 "good.txt " + good + " 10",
                 "data/size.txt " + Network.GetFileHash("data/size.txt") + " 6",
                 "crc.txt 00000000 9",
@@ -58,7 +65,7 @@ namespace BasePatcher.Tests
 
             Assert.Equal(new[] { "data/size.txt 6", "crc.txt 9", "missing.txt 42" },
                 Queued().Select(f => f.Name + " " + f.Size));
-            Assert.Equal("good.txt", ((string[])Field("workerdata"))[0]);
+            Assert.Equal("good.txt", Assert.Single(reported)[0]);
         }
 
         [Fact]

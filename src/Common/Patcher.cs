@@ -35,7 +35,6 @@ namespace BasePatcher.Components
 {
     public abstract class Network
     {
-        static string[] workerdata;
         static string[] list;
         static readonly List<Newfile> NewFiles = new List<Newfile>();
         static readonly BackgroundWorker CheckWorker = new BackgroundWorker();
@@ -169,8 +168,7 @@ namespace BasePatcher.Components
                     {
                         if (data[1] == GetFileHash(data[0]))
                         {
-                            workerdata = data;
-                            CheckWorker.ReportProgress(1, workerdata);
+                            CheckWorker.ReportProgress(1, data);
                         }
                         else
                         {
