@@ -276,15 +276,15 @@ namespace BasePatcher
         {
             // If the 1100-wide grid reaches 90% of the primary screen width, both axes shrink to
             // fit that width. On a 1024-wide screen: 921.6 / 1100 ≈ 0.84.
-            double w = ((System.Windows.Controls.Grid)sender).Width;
-            var dw = SystemParameters.PrimaryScreenWidth;
-            var scale = dw * 0.9;
-            if (w >= scale)
+            double width = ((System.Windows.Controls.Grid)sender).Width;
+            var screenWidth = SystemParameters.PrimaryScreenWidth;
+            var maxWidth = screenWidth * 0.9;
+            if (width >= maxWidth)
             {
-                var _scale = scale / w;
+                var scale = maxWidth / width;
 
-                MainGridScaleTransform.ScaleX = _scale;
-                MainGridScaleTransform.ScaleY = _scale;
+                MainGridScaleTransform.ScaleX = scale;
+                MainGridScaleTransform.ScaleY = scale;
             }
         }
 
@@ -379,11 +379,11 @@ namespace BasePatcher
                         actualSelected.IsSelected = false;
                     }
 
-                    var __image = ImageSources.FirstOrDefault((x) => x == image);
-                    if (__image != null)
+                    var listedImage = ImageSources.FirstOrDefault((x) => x == image);
+                    if (listedImage != null)
                     {
-                        __image.IsSelected = true;
-                        SelectedImage = __image;
+                        listedImage.IsSelected = true;
+                        SelectedImage = listedImage;
                     }
                     newsTimer.Start();
                 }
