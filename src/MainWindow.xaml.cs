@@ -10,8 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Button = System.Windows.Controls.Button;
-using Image = System.Windows.Controls.Image;
 
 namespace BasePatcher
 {
@@ -357,7 +355,7 @@ namespace BasePatcher
         /// Ellipse_MouseLeftButtonDown calls Stop and Start on this timer, so it must be set before
         /// any dot is clicked.
         /// </summary>
-        public System.Windows.Threading.DispatcherTimer newsTimer;
+        public DispatcherTimer newsTimer;
 
         private void Ellipse_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {

@@ -57,7 +57,7 @@ namespace BasePatcher.Components
             {
                 MessageBox.Show("A patcher frissíti önmagát...");
                 WebClient myClient = new WebClient();
-                myClient.DownloadFileCompleted += new AsyncCompletedEventHandler(Newversion_DownloadCompleted);
+                myClient.DownloadFileCompleted += Newversion_DownloadCompleted;
                 myClient.DownloadFileAsync(new Uri(Interface.newexe), "new.exe");
             }
         }
@@ -377,7 +377,7 @@ namespace BasePatcher.Components
 
                     images.Add(new NewsImage
                     {
-                        IsSelected = i == 0 ? true : false,
+                        IsSelected = i == 0,
                         Index = i,
                         Source = img
                     });
