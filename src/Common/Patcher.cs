@@ -344,7 +344,6 @@ namespace BasePatcher.Components
             if (index != NewFiles.Count - 1)
             {
                 Interface.Log(NewFiles[index].Name);
-                Interface.lastBytes = 0;
                 DownloadFiles(index + 1);
             }
             else
